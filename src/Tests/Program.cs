@@ -66,9 +66,7 @@ namespace Tests
 
             foreach (var pair in result.an)
             {
-                // The analog series names are looked up in the discrete name table, so the printed
-                // name comes from that table for the same key.
-                Console.WriteLine(Names.discretFull[pair.Key]);
+                Console.WriteLine(Names.analogFull[pair.Key]);
                 foreach (var item in pair.Value)
                 {
                     Console.WriteLine(item.Item1.ToString("yyyy.MM.dd HH:mm:ss.ff") + "\t" + item.Item2);
@@ -145,11 +143,11 @@ namespace Tests
                     }
                   
                 }
-                // The "hh" format drops whole days, so a total of 25 hours prints as 01:00:00.
-                Console.WriteLine("Total VDP Time: "+tavg.ToString(@"hh\:mm\:ss"));
+                // Whole hours, so a total of 25 hours prints as 25:00:00.
+                Console.WriteLine("Total VDP Time: "+((int)tavg.TotalHours).ToString("D2")+tavg.ToString(@"\:mm\:ss"));
                 ttotal = ttotal.Add(tavg);
             }
-            Console.WriteLine("Total Time: " + ttotal.ToString(@"hh\:mm\:ss"));
+            Console.WriteLine("Total Time: " + ((int)ttotal.TotalHours).ToString("D2") + ttotal.ToString(@"\:mm\:ss"));
 
             Console.ReadKey();
         }
@@ -255,7 +253,7 @@ namespace Tests
 
             Console.WriteLine();
 
-            StreamWriter sw = new StreamWriter(Directory.GetCurrentDirectory() + @"\result.txt");
+            StreamWriter sw = new StreamWriter(Directory.GetCurrentDirectory() + "/result.txt");
 
             // 2: Фильтр по наличию ошибки:  ВДП #71 Неверный режим АСР (id = 72)
             for (int i = 0; i < result.Count; i++)
@@ -313,7 +311,7 @@ namespace Tests
 
                 // One file per furnace, overwritten on each run, named by the two-digit furnace
                 // number.
-                var sw = new StreamWriter(Directory.GetCurrentDirectory() + @"\" + vdp.ToString("D2") + ".txt");
+                var sw = new StreamWriter(Directory.GetCurrentDirectory() + "/" + vdp.ToString("D2") + ".txt");
 
                 sw.WriteLine("35 - Отсутствует связь с контроллером ГМП");
                 sw.WriteLine("70 - Смещение начала архивации");
