@@ -26,10 +26,9 @@ namespace Mailing
                 if (works[i].Count == 0)
                     continue;
 
-                XGraphics gfx = NewPage(document, font, "ВДП " + (i + 1).ToString("D2") + "   " + day.ToString("dd.MM.yyyy"));
+                XGraphics gfx = NewPage(document, "ВДП " + (i + 1).ToString("D2") + "   " + day.ToString("dd.MM.yyyy"));
                 double y = 90;
-                string[] head = new string[] { "Режим", "Начало", "Конец", "Длительность" };
-                WriteLine(gfx, font, y, head);
+                WriteLine(gfx, font, y, "Режим", "Начало", "Конец", "Длительность");
 
                 TimeSpan total = new TimeSpan();
                 foreach (var work in works[i])
@@ -43,12 +42,12 @@ namespace Mailing
             }
 
             if (document.PageCount == 0)
-                NewPage(document, font, day.ToString("dd.MM.yyyy") + "   нет работы");
+                NewPage(document, day.ToString("dd.MM.yyyy") + "   нет работы");
 
             document.Save(Path.Combine(Directory.GetCurrentDirectory(), "SZO_" + day.ToString("yyyy-MM-dd") + ".pdf"));
         }
 
-        static XGraphics NewPage(PdfDocument document, XFont font, string title)
+        static XGraphics NewPage(PdfDocument document, string title)
         {
             XGraphics gfx = XGraphics.FromPdfPage(document.AddPage());
             gfx.DrawString("Работа СЗО. " + title, new XFont(fontName, 14, XFontStyle.Bold), XBrushes.Black, 40, 50);
