@@ -168,8 +168,8 @@ namespace Tests
             foreach (var item in pasportsQueues)
                 Console.WriteLine(item.pass + "\t" + item.numPasport);
             Console.WriteLine();
-            // Throws on a date with no passports, since Next(0) gives 0 and index 0 of an empty
-            // array is out of range.
+            // A date with no passports has none to pick.
+            if (pasportsQueues.Length == 0) return;
             int num = rand.Next(pasportsQueues.Length);
             Console.WriteLine(pasportsQueues[num].pass + "\t" + pasportsQueues[num].numPasport);
             var pasport = client.GetPasport(pasportsQueues[num].numPasport);

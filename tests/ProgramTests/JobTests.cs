@@ -22,19 +22,21 @@ namespace ProgramTests
     /// </summary>
     public class StubServer
     {
-        public StubServer()
+        public StubServer() => Environment.SetEnvironmentVariable("STP_SERVER", Start());
+
+        // Another stand-in, given "--data DIR", serves another archive; returns its address.
+        public static string Start(params string[] args)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
             listener.Stop();
-            Environment.SetEnvironmentVariable("STP_SERVER", url);
             MethodInfo main = Assembly.Load("STPServer").EntryPoint;
-            Task.Run(() => main.Invoke(null, new object[] { new[] { "--urls", url } }));
+            Task.Run(() => main.Invoke(null, new object[] { args.Concat(new[] { "--urls", url }).ToArray() }));
             using var http = new HttpClient();
             for (int i = 0; ; i++)
             {
-                try { http.GetStringAsync(url + "protect?vdp=0&from=2000-01-01&to=2000-01-01").Wait(); return; }
+                try { http.GetStringAsync(url + "protect?vdp=0&from=2000-01-01&to=2000-01-01").Wait(); return url; }
                 catch when (i < 100) { Thread.Sleep(100); }
             }
         }
@@ -44,6 +46,9 @@ namespace ProgramTests
     public class JobTests : IClassFixture<StubServer>
     {
         static DateTime T(string s) => DateTime.Parse(s);
+
+        static MethodInfo ProgramTest(string name) =>
+            Assembly.Load("Tests").GetType("Tests.Program").GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static);
 
         static string InTempDirectory(Action action)
         {
@@ -87,6 +92,14 @@ namespace ProgramTests
             Assert.Equal(new[] { ("20-3701", "P2020072001") }, client.GetListPasport(T("2020-07-20 15:00")));
             var pasport = client.GetPasport("P2020072001");
             Assert.Equal((37, T("2020-07-20 08:00"), T("2020-07-20 14:00")), (pasport.numVDP, pasport.time_start, pasport.time_end));
+
+            // test5 asks for a random one of the last ten days, which here holds no passports.
+            string dir = Directory.CreateTempSubdirectory().FullName, url = Environment.GetEnvironmentVariable("STP_SERVER");
+            foreach (var name in new[] { "techcycles", "analog", "discret", "pasports", "ish", "protect", "files" })
+                File.WriteAllText(Path.Combine(dir, name + ".json"), "[]");
+            Environment.SetEnvironmentVariable("STP_SERVER", StubServer.Start("--data", dir));
+            try { ProgramTest("test5").Invoke(null, null); }
+            finally { Environment.SetEnvironmentVariable("STP_SERVER", url); }
         }
 
         [Fact]
@@ -132,8 +145,7 @@ namespace ProgramTests
         [Fact]
         public void Test14WritesLossOfLinkReport()
         {
-            var test14 = Assembly.Load("Tests").GetType("Tests.Program").GetMethod("test14", BindingFlags.NonPublic | BindingFlags.Static);
-            string dir = InTempDirectory(() => test14.Invoke(null, null));
+            string dir = InTempDirectory(() => ProgramTest("test14").Invoke(null, null));
             var total = File.ReadAllLines(Path.Combine(dir, "total.txt"));
             Assert.Equal(new[] { "vdp04", "vdp03", "vdp44", "vdp03" }, total.Select(l => l.Substring(l.Length - 5)));
             Assert.Equal(total.OrderBy(l => l), total);
