@@ -356,7 +356,7 @@ namespace Tests
 
             // Three adjacent work intervals inside one cycle, each ending where the next starts,
             // make up a single furnace page.
-            TechCycle asz = new TechCycle() { index = (TechCycle.Operation)1, start = DateTime.Now.AddHours(-2), end = DateTime.Now };
+            TechCycle asz = new TechCycle() { index = TechCycle.Operation.HotTopping, start = DateTime.Now.AddHours(-2), end = DateTime.Now };
             SZOWork szo = new SZOWork() { tc = asz, tStart = DateTime.Now.AddHours(-2), tEnd = DateTime.Now.AddHours(-1.3) };
 
             data[0].Add(szo);
